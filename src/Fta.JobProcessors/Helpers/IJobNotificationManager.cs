@@ -1,0 +1,9 @@
+using XsquarePublication;
+
+namespace Fta.JobProcessors.Helpers
+{
+    public interface IJobNotificationManager
+    {
+        void AddNotification(Notification notif);
+    }
+}
