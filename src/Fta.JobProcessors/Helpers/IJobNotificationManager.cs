@@ -1,9 +1,0 @@
-using XsquarePublication;
-
-namespace Fta.JobProcessors.Helpers
-{
-    public interface IJobNotificationManager
-    {
-        void AddNotification(Notification notif);
-    }
-}
