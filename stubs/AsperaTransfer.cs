@@ -257,6 +257,7 @@ namespace Aspera.Transfer
             private void TransferFile(string file, string target, bool createParent)
             {
                 var stats = new FileStats { name = file, state = FileState.STATE_FINISHED };
+                var transferEvent = TransferEvent.EVENT_PROGRESS;
                 try
                 {
                     stats.sizeBytes = new FileInfo(file).Length;
@@ -278,14 +279,14 @@ namespace Aspera.Transfer
                         }
                         Stats.TotalTransferredBytes += (ulong)stats.sizeBytes;
                     }
-                    Fire(TransferEvent.EVENT_PROGRESS, stats);
                 }
                 catch (Exception e)
                 {
+                    transferEvent = TransferEvent.EVENT_FILE;
                     stats.state = FileState.STATE_FAILED;
                     stats.errDescription = e.Message;
-                    Fire(TransferEvent.EVENT_FILE, stats);
                 }
+                Fire(transferEvent, stats);
             }
 
             private void Fire(TransferEvent transferEvent, FileStats fileStats)
