@@ -75,13 +75,13 @@ namespace XsquarePublication
         /// <summary>Takes from other each value that this notification has not set.</summary>
         public void ReadFrom(Notification other)
         {
-            foreach (var kvp in other._sourceValues.Where(kvp => !_sourceValues.ContainsKey(kvp.Key)))
+            foreach (var kvp in other._sourceValues)
             {
-                _sourceValues[kvp.Key] = kvp.Value;
+                _sourceValues.TryAdd(kvp.Key, kvp.Value);
             }
-            foreach (var kvp in other._firstDestValues.Where(kvp => !_firstDestValues.ContainsKey(kvp.Key)))
+            foreach (var kvp in other._firstDestValues)
             {
-                _firstDestValues[kvp.Key] = kvp.Value;
+                _firstDestValues.TryAdd(kvp.Key, kvp.Value);
             }
         }
 

@@ -74,9 +74,10 @@ namespace Fta.Example
                 return 2;
             }
 
-            var destUri = paths[0].StartsWith("fasp://", StringComparison.OrdinalIgnoreCase) ? new Uri(paths[0]) : new Uri(Path.GetFullPath(paths[0]));
+            var remote = paths[0].StartsWith("fasp://", StringComparison.OrdinalIgnoreCase);
+            var destUri = remote ? new Uri(paths[0]) : new Uri(Path.GetFullPath(paths[0]));
             var destIsFolder = destUri.AbsolutePath.EndsWith("/");
-            dest.Locators = new[] { destUri.Scheme == "fasp" ? new AsperaLocator(destUri, destIsFolder) : (ILocator)new FileLocator(destUri, destIsFolder) };
+            dest.Locators = new[] { remote ? new AsperaLocator(destUri, destIsFolder) : (ILocator)new FileLocator(destUri, destIsFolder) };
             source.Locators = paths.Skip(1).Select(p => (ILocator)new FileLocator(new Uri(Path.GetFullPath(p)), Directory.Exists(p))).ToArray();
             job.Sources = new[] { source };
             job.Dests = new[] { dest };
