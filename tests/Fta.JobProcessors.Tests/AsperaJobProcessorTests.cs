@@ -36,17 +36,33 @@ namespace Fta.JobProcessors.Tests
         }
 
         [Fact]
-        public void SkippingFilesThatExistEndsFailedWithWarningNamingThem()
+        public void SkippingFilesThatExistEndsFailedWithWarningNamingThemAndAMoveKeepsThem()
         {
             var a = Write("src/a.txt", "same");
             Write("remote/a.txt", "same");
             var job = MakeJob(Remote(), a);
             job.Dests[0].CollisionPolicy = Dest.ECollisionPolicy.Skip;
+            job.Operation = Operation.Move;
 
             Run(job);
 
             Assert.Equal(XStatusCode.FailedWithtWarning, job.Status.InternalCode);
             Assert.Contains(a, job.Status.ExtraInfo);
+            Assert.True(File.Exists(a));
+        }
+
+        [Fact]
+        public void ACancelledMoveEndsJobCancelledWithACompletionAndKeepsItsSource()
+        {
+            var a = Write("src/a.txt");
+            var job = MakeJob(Remote(), a);
+            job.Operation = Operation.Move;
+
+            Run(job, new CancellationToken(true));
+
+            Assert.Equal(XStatusCode.JobCancelled, job.Status.InternalCode);
+            Assert.Contains("ExitCode=" + (int)XStatusCode.JobCancelled, Sender.Sent.Last().ToString());
+            Assert.True(File.Exists(a) && !File.Exists(Local("remote/a.txt")));
         }
 
         [Fact]

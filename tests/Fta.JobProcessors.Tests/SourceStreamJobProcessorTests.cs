@@ -39,23 +39,30 @@ namespace Fta.JobProcessors.Tests
         public void AppliesTheCollisionPolicyToAFileThatExists(Dest.ECollisionPolicy policy, XStatusCode expected, string content)
         {
             var existing = Write("out/a.txt", "old");
-            var job = MakeJob(Local("out/"), Write("src/a.txt", "new"));
+            var source = Write("src/a.txt", "new");
+            var job = MakeJob(Local("out/"), source);
             job.Dests[0].CollisionPolicy = policy;
+            job.Operation = Operation.Move;
 
             Run(job);
 
             Assert.Equal(expected, job.Status.InternalCode);
             Assert.Equal(content, File.ReadAllText(existing));
+            Assert.Equal(expected != XStatusCode.NoError, File.Exists(source));
             Assert.Contains("ExitCode=" + (int)expected, Sender.Sent.Last().ToString());
         }
 
         [Fact]
-        public void ACancelledTokenEndsCancelled()
+        public void ACancelledMoveEndsCancelledAndKeepsItsSource()
         {
-            var job = Run(MakeJob(Local("out/"), Write("src/a.txt")), new CancellationToken(true));
+            var job = MakeJob(Local("out/"), Write("src/a.txt"));
+            job.Operation = Operation.Move;
+
+            Run(job, new CancellationToken(true));
 
             Assert.Equal(XStatusCode.Cancelled, job.Status.InternalCode);
             Assert.False(File.Exists(Local("out/a.txt")));
+            Assert.True(File.Exists(Local("src/a.txt")));
         }
 
         [Fact]

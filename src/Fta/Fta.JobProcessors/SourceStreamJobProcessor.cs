@@ -85,7 +85,8 @@ namespace Fta.JobProcessors
                     streams.Clear();
                 }
 
-                if (_job.Operation == Operation.Move && _job.Status.InternalCode == XStatusCode.NoError)
+                if (_job.Operation == Operation.Move && _job.Status.InternalCode == XStatusCode.NoError && !cancellationToken.IsCancellationRequested
+                    && _job.Dests.All(dest => dest.IsOk && string.IsNullOrEmpty(dest.Status.ExtraInfo)))
                 {
                     SourcesHelper.DeleteSources(sources);
                 }

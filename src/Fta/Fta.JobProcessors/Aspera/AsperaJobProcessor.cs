@@ -68,13 +68,14 @@ namespace Fta.JobProcessors.Aspera
                 {
                     if (cancellationToken.IsCancellationRequested)
                     {
-                        return;
+                        break;
                     }
 
                     ProcessOrder(dest, totalstatus, orderWrapper, parameters, errorStringBuilder, ref asperaJobId);
                 }
 
-                if (_job.Operation == Operation.Move && _job.Status.InternalCode == XStatusCode.Success)
+                if (_job.Operation == Operation.Move && _job.Status.InternalCode == XStatusCode.Success && errorStringBuilder.ToString().IsEmpty()
+                    && !cancellationToken.IsCancellationRequested)
                 {
                     SourcesHelper.DeleteSources(GetSources(transferOrders));
                 }

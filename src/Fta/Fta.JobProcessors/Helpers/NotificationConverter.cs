@@ -109,15 +109,15 @@ namespace Fta.JobProcessors.Helpers
         {
             if (elapsedUSec != 0)
             {
-                var s = String.Format(CultureInfo.InvariantCulture, "{0:0.00}", ((double) totalWrittenBytes*1000)/1024/elapsedUSec);
+                var s = String.Format(CultureInfo.InvariantCulture, "{0:0.00}", ((double) totalWrittenBytes*1000000)/1024/elapsedUSec);
                 notif.SetSourceValue(EJobKey.ElapsedTransferrateOutput, s);
             }
             if (_lastElapsedTime + 3000 < elapsedUSec && _lastTransferredBytes + 10 < totalWrittenBytes)
             {
                 var bytesDiff = (totalWrittenBytes - _lastTransferredBytes)/1024d;
-                var msDiff = elapsedUSec - _lastElapsedTime;
+                var usecDiff = elapsedUSec - _lastElapsedTime;
 
-                var s = String.Format(CultureInfo.InvariantCulture, "{0:0.00}", (bytesDiff*1000)/msDiff);
+                var s = String.Format(CultureInfo.InvariantCulture, "{0:0.00}", (bytesDiff*1000000)/usecDiff);
                 notif.SetSourceValue(EJobKey.CurrentTransfertRate, s);
 
                 _lastTransferredBytes = totalWrittenBytes;
