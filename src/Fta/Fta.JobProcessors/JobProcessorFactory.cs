@@ -9,14 +9,14 @@ namespace Fta.JobProcessors
 {
     public class JobProcessorFactory : IJobProcessorFactory
     {
-        public IJobProcessor CreateJobProcessor(Job job, IJobNotificationManager sender)
+        public IJobProcessor CreateJobProcessor(Job job, IJobNotificationManager notificationManager)
         {
             ValidateJob(job);
             if (job.Dests[0].Locators[0].Type == LocatorType.WindowsPath)
             {
-                return new SourceStreamJobProcessor(job, sender);
+                return new SourceStreamJobProcessor(job, notificationManager);
             }
-            return new AsperaJobProcessor(job, sender);
+            return new AsperaJobProcessor(job, notificationManager);
         }
 
         private static void ValidateJob(Job job)

@@ -58,15 +58,15 @@ namespace Fta.JobProcessors.Aspera
             return new[]{order};
         }
 
-        private static JobOrderWrapper[] CreateOrderForSourceFolder(ILocator media, AsperaLocator mainPath)
+        private static JobOrderWrapper[] CreateOrderForSourceFolder(ILocator media, AsperaLocator mainDest)
         {
             var order = new JobOrderWrapper();
             order.Sources.Add(media.Path.LocalPath);
-            order.Dests.Add(mainPath.Path.LocalPath);
-            order.Host = mainPath.Path.Host;
-            order.UserName = mainPath.UserName;
+            order.Dests.Add(mainDest.Path.LocalPath);
+            order.Host = mainDest.Path.Host;
+            order.UserName = mainDest.UserName;
 
-            order.PassWord = mainPath.Password;
+            order.PassWord = mainDest.Password;
             return new[]{order};
         }
     }

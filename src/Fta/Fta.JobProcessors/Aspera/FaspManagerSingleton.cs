@@ -21,9 +21,9 @@ namespace Fta.JobProcessors.Aspera
             codeBase = new System.Uri(codeBase).LocalPath;
             var dirBase = Path.GetDirectoryName(codeBase);
 
-            var dllPath = Path.Combine(dirBase, "Aspera", "ascp.exe");
+            var ascpPath = Path.Combine(dirBase, "Aspera", "ascp.exe");
 
-            Environment.setFaspScpPath(dllPath);
+            Environment.setFaspScpPath(ascpPath);
         }
 
         public static void Destroy()

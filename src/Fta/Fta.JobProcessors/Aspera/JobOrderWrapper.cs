@@ -39,12 +39,12 @@ namespace Fta.JobProcessors.Aspera
 
         private FileLocation GetDestLocation()
         {
-            var source = new RemoteFileLocation(Host, UserName, PassWord);
+            var dest = new RemoteFileLocation(Host, UserName, PassWord);
             foreach (var path in Dests)
             {
-                source.addPath(path);
+                dest.addPath(path);
             }
-            return source;
+            return dest;
         }
 
         public int ComputeCount()
