@@ -191,7 +191,7 @@ namespace Fta.JobProcessors.Aspera
 
         private static XferParams GetDefaultXferParams(AsperaLocator locator, bool overWrite)
         {
-            var p = new XferParams
+            return new XferParams
                 {
                     tcpPort = locator.Path.Port == -1 ? 22 : locator.Path.Port,
                     createDirs = locator.IsFolder,
@@ -204,7 +204,6 @@ namespace Fta.JobProcessors.Aspera
                     targetRateKbps = ExtractOptionalConfig(locator.GetParameters(AsperaLocator.Parameters.TargetRateKbps), 10000),
                     encryption = ExtractOptionalConfig(locator.GetParameters(AsperaLocator.Parameters.Encryption), false),
                 };
-            return p;
         }
 
         private static T ExtractOptionalConfig<T>(string value, T defaultValue)

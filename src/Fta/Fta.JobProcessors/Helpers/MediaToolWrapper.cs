@@ -28,7 +28,8 @@ namespace Fta.JobProcessors.Helpers
     public class MediaToolWrapper
     {
         private static readonly string[] MediaExtentionList = { ".tga", ".clp", ".png", ".xml", ".km", ".aac", ".mp3", ".m3u", ".m3u8", ".aaf", ".mov", ".imx", ".avi", ".wav", ".dv", ".dif", ".es", ".mpeg", ".ts", ".m2a", ".mxf", ".mp4", ".m2t", ".m2ts", ".mpg", ".ps", ".raw", ".vob", ".wmv", ".wave", ".m2v" };
-        private static readonly ProjectBase.Tools.Logging.Wrapper.ILogger Log = ProjectBase.Logging.LoggerHelper.LoggerFactory.GetLogger(typeof(MediaToolWrapper)); private const string MediaToolPath = "EEF";
+        private static readonly ProjectBase.Tools.Logging.Wrapper.ILogger Log = ProjectBase.Logging.LoggerHelper.LoggerFactory.GetLogger(typeof(MediaToolWrapper));
+        private const string MediaToolPath = "EEF";
         private const string MediaToolExe = "TORBETORMediaTool.exe";
 
         /// <summary>
@@ -117,8 +118,7 @@ namespace Fta.JobProcessors.Helpers
 
         private string UriToUnc(string uri)
         {
-            var s = new Uri(uri);
-            return s.LocalPath;
+            return new Uri(uri).LocalPath;
         }
     }
 }

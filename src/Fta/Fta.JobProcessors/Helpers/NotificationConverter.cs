@@ -57,9 +57,7 @@ namespace Fta.JobProcessors.Helpers
                 return extraInfo;
             }
 
-            var res = extraInfo.Substring(0, 3997);
-            res += "...";
-            return res;
+            return extraInfo.Substring(0, 3997) + "...";
         }
 
         public Notification CreateStartNotification()

@@ -1,5 +1,4 @@
 using Fta.Jobs;
-using XsquarePublication;
 
 namespace Fta.JobProcessors.Helpers
 {
@@ -16,20 +15,17 @@ namespace Fta.JobProcessors.Helpers
 
         public void UpdateRunningStatus(ulong elapsedUSec, ulong totalWrittenBytes)
         {
-            Notification notif = _converter.CreateRunningNotification(elapsedUSec, totalWrittenBytes);
-            _handler.AddNotification(notif);
+            _handler.AddNotification(_converter.CreateRunningNotification(elapsedUSec, totalWrittenBytes));
         }
 
         public void CompleteJob()
         {
-            Notification notif = _converter.CreateCompleteNotification();
-            _handler.AddNotification(notif);
+            _handler.AddNotification(_converter.CreateCompleteNotification());
         }
 
         public void StartJob()
         {
-            Notification notif = _converter.CreateStartNotification();
-            _handler.AddNotification(notif);
+            _handler.AddNotification(_converter.CreateStartNotification());
         }
 
         public void SetFilesSize(ulong size)

@@ -92,8 +92,7 @@ namespace Fta.JobProcessors.Helpers
 
         private static ulong GetFileSize(string path)
         {
-            var fileInfo = new FileInfo(path);
-            return (ulong)fileInfo.Length;
+            return (ulong)new FileInfo(path).Length;
         }
     }
 }
